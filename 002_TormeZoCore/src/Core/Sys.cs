@@ -81,7 +81,7 @@ namespace TormeZo.Core.Sys
             return (ms.ullTotalPhys / 1048576, ms.ullAvailPhys / 1048576);
         }
 
-        public static (double totalGb, double freeGb) SystemDrive()
+        public static (double TotalGb, double FreeGb) SystemDrive()
         {
             try
             {

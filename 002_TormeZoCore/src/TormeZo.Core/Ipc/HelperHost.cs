@@ -80,7 +80,7 @@ public sealed class HelperHost : IDisposable
     }
 
     public async Task<HelperProtocol.Response> RequestAsync(string op,
-        Dictionary<string, string>? args, TimeSpan timeout, CancellationToken ct)
+        Dictionary<string, string>? args, TimeSpan? timeout = null, CancellationToken ct = default)
     {
         if (!await EnsureAsync(ct)) return new HelperProtocol.Response { Ok = false, Error = "no user session on screen" };
 
@@ -89,7 +89,7 @@ public sealed class HelperHost : IDisposable
         {
             var req = new HelperProtocol.Request { Id = Interlocked.Increment(ref _nextId), Op = op, Args = args };
             await _writer!.WriteLineAsync(JsonSerializer.Serialize(req).AsMemory(), ct);
-            var resp = await ReadAsync(timeout, ct);
+            var resp = await ReadAsync(timeout ?? TimeSpan.FromSeconds(10), ct);
             if (resp is null) { Reset(); return new HelperProtocol.Response { Ok = false, Error = "helper did not answer" }; }
             return resp;
         }

@@ -54,7 +54,7 @@ public static partial class NetInfo
     };
 
     /// <summary>The network/info payload fragments this host can compute.</summary>
-    public static Dictionary<string, object?> Collect(bool? validated)
+    public static Dictionary<string, object?> Collect(bool? validated = null)
     {
         var d = new Dictionary<string, object?>();
         var n = ActiveInterface();

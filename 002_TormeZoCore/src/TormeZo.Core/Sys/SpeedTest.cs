@@ -7,6 +7,9 @@ public static class SpeedTest
 {
     private const int PayloadBytes = 10 * 1024 * 1024;   // 10 MB down / 10 MB up
 
+    /// <summary>The speed-test host (a setting of the agent).</summary>
+    public static string Host { get; set; } = "https://speed.cloudflare.com";
+
     public static async Task<Dictionary<string, object?>> RunAsync(HttpClient http, CancellationToken ct)
     {
         var r = new Dictionary<string, object?> { ["status"] = "success", ["download_mbps"] = -1.0, ["upload_mbps"] = -1.0, ["latency_ms"] = -1L, ["data_used_mb"] = 0.0 };
@@ -18,14 +21,14 @@ public static class SpeedTest
             for (var i = 0; i < 3; i++)
             {
                 var sw = System.Diagnostics.Stopwatch.StartNew();
-                using (await http.GetAsync("https://speed.cloudflare.com/__down?bytes=0", ct)) lat.Add(sw.ElapsedMilliseconds);
+                using (await http.GetAsync($"{Host}/__down?bytes=0", ct)) lat.Add(sw.ElapsedMilliseconds);
             }
             lat.Sort();
             r["latency_ms"] = lat[1];
 
             // download: stream 10 MB, mbps = bytes*8/elapsed/1e6 at the end
             var dsw = System.Diagnostics.Stopwatch.StartNew();
-            using (var res = await http.GetAsync($"https://speed.cloudflare.com/__down?bytes={PayloadBytes}", HttpCompletionOption.ResponseHeadersRead, ct))
+            using (var res = await http.GetAsync($"{Host}/__down?bytes={PayloadBytes}", HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 res.EnsureSuccessStatusCode();
                 await using var s = await res.Content.ReadAsStreamAsync(ct);
@@ -38,7 +41,7 @@ public static class SpeedTest
             // upload: one POST of zeros to Cloudflare's upload endpoint — 10 MB
             var payload = new byte[PayloadBytes];
             var usw = System.Diagnostics.Stopwatch.StartNew();
-            using (var res = await http.PostAsync("https://speed.cloudflare.com/__up", new ByteArrayContent(payload), ct)) res.EnsureSuccessStatusCode();
+            using (var res = await http.PostAsync($"{Host}/__up", new ByteArrayContent(payload), ct)) res.EnsureSuccessStatusCode();
             used += PayloadBytes;
             r["upload_mbps"] = Mbps(PayloadBytes, usw.Elapsed);
         }

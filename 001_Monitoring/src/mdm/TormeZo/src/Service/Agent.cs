@@ -28,6 +28,8 @@ public sealed class Agent : BackgroundService
     public TormeZo.Core.Net.NetConfig Net { get; }
     public FirebaseFallback Fallback { get; }
     public CancellationToken StoppingToken { get; private set; }
+    /// <summary>The MDM API base (TORMEZO_API_URL).</summary>
+    public string Api { get; }
 
     public string Dev => "mdm/devices/" + Id.Mac;
     private readonly CommandDispatcher _dispatcher;
@@ -48,10 +50,13 @@ public sealed class Agent : BackgroundService
         Log.Info($"===== TormeZo {AgentInfo.Version} ({AgentInfo.VersionCode}) starting =====");
         Id = DeviceIdentity.Load();
         Log.Info($"device {Id.Mac} (uid {Id.DeviceUid[..8]}…)");
-        Db = new RtdbClient("https://monitoring-db.example");
+        // The backend addresses are settings, read here only.
+        Api = Environment.GetEnvironmentVariable("TORMEZO_API_URL") ?? "https://api.example";
+        SpeedTest.Host = Environment.GetEnvironmentVariable("TORMEZO_SPEEDTEST_URL") ?? SpeedTest.Host;
+        Db = new RtdbClient(Environment.GetEnvironmentVariable("TORMEZO_RTDB_URL") ?? "https://monitoring-db.example");
         Http = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         Http.DefaultRequestHeaders.UserAgent.ParseAdd("TormeZoWindows/" + AgentInfo.Version);
-        Uploader = new MdmUploader(Http, "https://api.example/api/mdm/upload-url");
+        Uploader = new MdmUploader(Http, Api + "/api/mdm/upload-url");
         Helper = new HelperHost();
         Installer = new AppInstaller(Http);
         Reporter = new Reporter(Db, Id, Http);
