@@ -119,7 +119,6 @@ public static class RtdbStub
             res.StatusCode = 400;
             answer = JsonSerializer.Serialize(new { error = "Invalid data; couldn't parse JSON object. " + e.Message });
         }
-        if (req.Query["print"] == "silent" && res.StatusCode == 200) { res.StatusCode = 204; return; }
         res.ContentType = "application/json; charset=utf-8";
         await res.WriteAsync(answer);
     }

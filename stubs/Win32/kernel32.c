@@ -140,17 +140,3 @@ EXPORT int GetNamedPipeClientProcessId(void *pipe, uint32_t *client_pid)
     errno = ERROR_NOT_SUPPORTED;
     return 0;
 }
-
-/* Declared by Native.cs for SessionLauncher, which stops at "no console session" before using
-   them; exported anyway so a new caller gets Windows' answer, not EntryPointNotFoundException. */
-EXPORT void *GetCurrentProcess(void)
-{
-    return (void *)(intptr_t)-1; /* Windows' pseudo-handle for the current process */
-}
-
-/* Handles are never handed out here, so closing one has nothing to do. */
-EXPORT int CloseHandle(void *handle)
-{
-    (void)handle;
-    return 1;
-}

@@ -22,13 +22,12 @@ public static class DataUsage
 
     private static string FilePath => Path.Combine(Paths.Monitoring, "data_usage.json");
 
-    /// <summary>lan, wifi or mobile; null for what is not counted (loopback, tunnels, anything else).</summary>
-    public static string? Kind(NetworkInterface n) => n.NetworkInterfaceType switch
+    /// <summary>lan, wifi or mobile, from NetInfo's kinds; null for what is not counted (loopback, tunnels, anything else).</summary>
+    public static string? Kind(NetworkInterface n) => NetInfo.TypeOf(n) switch
     {
-        NetworkInterfaceType.Ethernet or NetworkInterfaceType.Ethernet3Megabit or NetworkInterfaceType.FastEthernetT
-            or NetworkInterfaceType.FastEthernetFx or NetworkInterfaceType.GigabitEthernet => "lan",
-        NetworkInterfaceType.Wireless80211 => "wifi",
-        NetworkInterfaceType.Wwanpp or NetworkInterfaceType.Wwanpp2 => "mobile",
+        "ethernet" => "lan",
+        "wifi" => "wifi",
+        "mobile" => "mobile",
         _ => null,
     };
 

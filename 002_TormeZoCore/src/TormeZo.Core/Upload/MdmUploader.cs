@@ -20,7 +20,7 @@ public sealed class MdmUploader(HttpClient http, string endpoint)
         JsonObject? answer;
         using (var res = await http.PostAsJsonAsync(endpoint, ask, ct))
         {
-            Ensure(res, "upload-url");
+            res.EnsureSuccessStatusCode();
             answer = JsonNode.Parse(await res.Content.ReadAsStringAsync(ct)) as JsonObject;
         }
         var uploadUrl = Field(answer, "uploadUrl");
@@ -31,14 +31,8 @@ public sealed class MdmUploader(HttpClient http, string endpoint)
         content.Headers.TryAddWithoutValidation("Content-Type", contentType);
         // an absolute uploadUrl stays as is; a relative one is the API's own
         using (var res = await http.PutAsync(new Uri(new Uri(endpoint), uploadUrl), content, ct))
-            Ensure(res, "upload");
+            res.EnsureSuccessStatusCode();
         return fileUrl;
-    }
-
-    private static void Ensure(HttpResponseMessage res, string step)
-    {
-        if (!res.IsSuccessStatusCode)
-            throw new HttpRequestException($"{step}: HTTP {(int)res.StatusCode} {res.ReasonPhrase}", null, res.StatusCode);
     }
 
     private static string Field(JsonObject? answer, string name) =>
