@@ -31,7 +31,7 @@ public sealed class AgentFixture : IAsyncLifetime
     {
         Environment.SetEnvironmentVariable("TORMEZO_RTDB_URL", rtdb);
         Environment.SetEnvironmentVariable("TORMEZO_API_URL", api ?? rtdb);
-        Environment.SetEnvironmentVariable("TORMEZO_SPEEDTEST_URL", rtdb);
+        Environment.SetEnvironmentVariable("TORMEZO_SPEEDTEST_URL", api ?? rtdb);   // static: keep it on the live stub
         return new Agent();
     }
 
@@ -120,6 +120,25 @@ public sealed class AgentTests(AgentFixture f) : IClassFixture<AgentFixture>
     }
 
     [Fact]
+    public async Task Diag_runs_the_line_and_publishes_its_result()
+    {
+        var feedback = await f.CommandAsync("diag:echo hi");
+        var r = (await f.Stub.Db.GetAsync(f.Dev + "/diag_result", default))!;
+        Assert.Equal(("echo hi", "exit " + (int)r["exit"]!), ((string?)r["command"], feedback));
+        Assert.Equal(-1, (int)r["exit"]!);                                        // no cmd.exe here: the reason is the output
+        Assert.False(string.IsNullOrEmpty((string?)r["output"]) || string.IsNullOrEmpty((string?)r["id"]));
+    }
+
+    [Fact]
+    public async Task Speed_test_measures_against_the_host()
+    {
+        Assert.Matches(@"^down [\d.]+ / up [\d.]+ Mbps$", await f.CommandAsync("run_speedtest"));
+        var r = (await f.Stub.Db.GetAsync(f.Dev + "/speed_test", default))!;
+        Assert.Equal("success", (string?)r["status"]);
+        Assert.True((double)r["download_mbps"]! > 0 && (double)r["upload_mbps"]! > 0);
+    }
+
+    [Fact]
     public async Task Block_and_unblock_keep_the_state_without_a_user_session()
     {
         Assert.Equal(NoSession, await f.CommandAsync("block:Closed today"));
@@ -142,7 +161,7 @@ public sealed class AgentTests(AgentFixture f) : IClassFixture<AgentFixture>
     {
         var installing = typeof(AppInstaller).GetProperty(nameof(AppInstaller.Installing))!;
         installing.SetValue(null, "net.dratano.windows");
-        try { Assert.StartsWith("error", await f.CommandAsync("reboot")); }
+        try { Assert.Equal("error: net.dratano.windows is being installed - reboot refused until it finishes", await f.CommandAsync("reboot")); }
         finally { installing.SetValue(null, null); }
     }
 
@@ -175,7 +194,7 @@ public sealed class AgentTests(AgentFixture f) : IClassFixture<AgentFixture>
         Assert.Equal("stream started", await f.CommandAsync("start_stream"));
         var stream = await f.WaitAsync(f.Dev + "/stream", v => v?["active"]?.GetValue<bool>() == false);
         Assert.Equal(NoSession[7..], ((string?)stream!["error"])?.Replace("error: ", ""));
-        Assert.StartsWith("stream", await f.CommandAsync("stop_stream"));
+        Assert.Equal("stream not running", await f.CommandAsync("stop_stream"));
     }
 
     [Fact]

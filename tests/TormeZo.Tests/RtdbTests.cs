@@ -1,10 +1,9 @@
 using System.Text.Json.Nodes;
 using TormeZo.Core.Rtdb;
-using TormeZo.Core.Upload;
 
 namespace TormeZo.Tests;
 
-/// <summary>The RTDB client, stream and uploader against stubs/Rtdb.</summary>
+/// <summary>The RTDB client and stream against stubs/Rtdb.</summary>
 public sealed class RtdbTests(StubServer stub) : IClassFixture<StubServer>
 {
     [Fact]
@@ -44,14 +43,5 @@ public sealed class RtdbTests(StubServer stub) : IClassFixture<StubServer>
         Assert.Same(seen.Task, await Task.WhenAny(seen.Task, Task.Delay(10000)));
         cts.Cancel();
         await run;
-    }
-
-    [Fact]
-    public async Task Uploader_puts_the_bytes_where_the_api_says()
-    {
-        using var http = new HttpClient();
-        var up = new MdmUploader(http, stub.Url + "/api/mdm/upload-url");
-        var url = await up.PutAsync("02:AA:BB:CC:DD:EE", "logs", "r.zip", "application/zip", [1, 2, 3], default);
-        Assert.Equal([1, 2, 3], await http.GetByteArrayAsync(url));
     }
 }

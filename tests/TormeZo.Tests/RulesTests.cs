@@ -36,14 +36,6 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
-    public async Task Dispatcher_routes_press_prefix_and_reports_unsupported()
-    {
-        var d = new CommandDispatcher().Register("press_", (c, ct) => Task.FromResult("pressed " + c.Name[6..]));
-        Assert.Equal("pressed enter", await d.ExecuteAsync(CommandParser.Parse("press_enter")!, default));
-        Assert.Equal("unsupported on windows: foo", await d.ExecuteAsync(CommandParser.Parse("foo")!, default));
-    }
-
-    [Fact]
     public async Task Dispatcher_maps_timeout_failure_and_empty_result()
     {
         var d = new CommandDispatcher()

@@ -63,7 +63,7 @@ public static class PlayerUpdate
         {
             result = await agent.Installer.InstallAsync(rel, ct, step => Report(agent, installed, latest.Value, step, ct));
         }
-        catch (Exception e) when (e is not OperationCanceledException)
+        catch (Exception e) when (!ct.IsCancellationRequested)
         {
             result = "error: " + e.Message;
         }

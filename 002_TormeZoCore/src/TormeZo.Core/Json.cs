@@ -6,7 +6,7 @@ namespace TormeZo.Core;
 /// <summary>The one set of JSON options for the agent's own files.</summary>
 public static class Json
 {
-    public static readonly JsonSerializerOptions Options = new()
+    private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,

@@ -57,22 +57,12 @@ public static class DataUsage
         try
         {
             if (!File.Exists(FilePath)) return new Store();
-            var s = Json.Deserialize<Store>(File.ReadAllText(FilePath)) ?? new Store();
-            // a hand-edited "Days": null must not break the caller
-            s.Days ??= new();
-            s.Last ??= new();
-            return s;
+            return Json.Deserialize<Store>(File.ReadAllText(FilePath)) ?? new Store();
         }
         catch { return new Store(); }
     }
 
-    public static void Save(Store store)
-    {
-        // write then replace, so a power cut mid-write keeps the previous file
-        var tmp = FilePath + ".tmp";
-        File.WriteAllText(tmp, Json.Serialize(store));
-        File.Move(tmp, FilePath, overwrite: true);
-    }
+    public static void Save(Store store) => File.WriteAllText(FilePath, Json.Serialize(store));
 
     /// <summary>
     /// Adds each interface's growth since its last reading to <paramref name="day"/> under its kind.

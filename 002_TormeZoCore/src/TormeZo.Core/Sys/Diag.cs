@@ -30,9 +30,8 @@ public static class Diag
 
         var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"))
         {
-            // /s + outer quotes: cmd takes the line verbatim, whatever quotes it holds;
-            // /d: no AutoRun from the registry in SYSTEM's shell
-            Arguments = "/d /s /c \"" + commandLine + "\"",
+            // /s + outer quotes: cmd takes the line verbatim, whatever quotes it holds
+            Arguments = "/s /c \"" + commandLine + "\"",
             UseShellExecute = false,
             CreateNoWindow = true,
             RedirectStandardOutput = true,

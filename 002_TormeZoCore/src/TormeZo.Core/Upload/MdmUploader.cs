@@ -29,8 +29,7 @@ public sealed class MdmUploader(HttpClient http, string endpoint)
         using var content = new ByteArrayContent(bytes);
         // verbatim: a signed URL is bound to the exact content type it was asked for
         content.Headers.TryAddWithoutValidation("Content-Type", contentType);
-        // an absolute uploadUrl stays as is; a relative one is the API's own
-        using (var res = await http.PutAsync(new Uri(new Uri(endpoint), uploadUrl), content, ct))
+        using (var res = await http.PutAsync(uploadUrl, content, ct))
             res.EnsureSuccessStatusCode();
         return fileUrl;
     }

@@ -32,7 +32,6 @@ public static class InstalledApps
     {
         // registry key names are case-insensitive
         var found = new Dictionary<string, InstalledApp>(StringComparer.OrdinalIgnoreCase);
-        if (!OperatingSystem.IsWindows()) return [];
         try
         {
             foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
