@@ -124,8 +124,8 @@ public sealed class AgentTests(AgentFixture f) : IClassFixture<AgentFixture>
     {
         var feedback = await f.CommandAsync("diag:echo hi");
         var r = (await f.Stub.Db.GetAsync(f.Dev + "/diag_result", default))!;
-        Assert.Equal(("echo hi", "exit " + (int)r["exit"]!), ((string?)r["command"], feedback));
-        Assert.Equal(-1, (int)r["exit"]!);                                        // no cmd.exe here: the reason is the output
+        // no cmd.exe here: exit -1, the reason is the output
+        Assert.Equal(("exit -1", "echo hi", -1), (feedback, (string?)r["command"], (int)r["exit"]!));
         Assert.False(string.IsNullOrEmpty((string?)r["output"]) || string.IsNullOrEmpty((string?)r["id"]));
     }
 
