@@ -23,6 +23,7 @@ public sealed class RulesTests : IDisposable
         Assert.Equal(["https://h/a.mp4", @"D:\v\a.mp4"], CommandParser.Parse(@"download:https://h/a.mp4:D:\v\a.mp4")!.Args);
         Assert.Equal(["https://h/a.mp4", "/videos/"], CommandParser.Parse("download:https://h/a.mp4:/videos/")!.Args);
         Assert.Equal(["https://h/a.mp4"], CommandParser.Parse("download:https://h/a.mp4")!.Args);
+        Assert.Equal(["https://h:8443/a.mp4"], CommandParser.Parse("download:https://h:8443/a.mp4")!.Args);
     }
 
     [Fact]
@@ -151,6 +152,7 @@ public sealed class RulesTests : IDisposable
         EventLogs.Entry E(int id, string msg = "") => new(id, DateTime.UtcNow, "p", msg);
         Assert.Equal("planned: restart by\r\nupdate".Replace("\r\n", "  "),
             EventLogs.BootReason([E(7001), E(6005), E(6007), E(1074, "restart by\r\nupdate"), E(6006)]));
+        Assert.Equal("planned: restart by update", EventLogs.BootReason([E(6005), E(6006), E(1074, "restart by update")]));
         Assert.Equal("unexpected (power loss or crash)", EventLogs.BootReason([E(6005), E(41), E(6006)]));
         Assert.Equal("clean shutdown", EventLogs.BootReason([E(6005), E(6006)]));
         Assert.Equal("unknown", EventLogs.BootReason([E(6005), E(6005), E(6006)]));
@@ -163,6 +165,7 @@ public sealed class RulesTests : IDisposable
         Assert.True(Authenticode.SubjectIsPublisher("CN=DRATANO LLC, O=DRATANO LLC, C=US", "DRATANO LLC"));
         Assert.False(Authenticode.SubjectIsPublisher("CN=DRATANO LLC X, O=DRATANO LLC", "DRATANO LLC"));
         Assert.False(Authenticode.SubjectIsPublisher("CN=Impostor, O=CN=DRATANO LLC", "DRATANO LLC"));
+        Assert.False(Authenticode.SubjectIsPublisher("CN=Impostor, O=\"Resold, CN=DRATANO LLC, US\"", "DRATANO LLC"));
     }
 
     [Fact]

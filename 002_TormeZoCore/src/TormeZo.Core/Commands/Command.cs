@@ -6,7 +6,7 @@ namespace TormeZo.Core.Commands;
 /// A command of the form `name:args`, colon-delimited. Exceptions:
 /// (a) `download` splits its payload at the ":" that precedes a rooted Windows path
 ///     ("https://host/a.mp4:D:\..."), otherwise at the last colon unless the text before it ends
-///     in an http/https scheme;
+///     in an http/https scheme or that colon is the URL's port ("https://host:8443/a.mp4");
 /// (b) commands whose single argument itself contains colons (diag, input_text, ...) keep
 ///     everything after the first colon as one argument.
 /// </summary>
@@ -54,7 +54,8 @@ public static partial class CommandParser
 
         int k = rest.LastIndexOf(':');
         if (k <= 0 || rest[..k].EndsWith("http", StringComparison.OrdinalIgnoreCase) ||
-            rest[..k].EndsWith("https", StringComparison.OrdinalIgnoreCase))
+            rest[..k].EndsWith("https", StringComparison.OrdinalIgnoreCase) ||
+            rest[..k].Split("://") is [_, var authority] && !authority.Contains('/'))
             return [rest];
         return [rest[..k], rest[(k + 1)..]];
     }

@@ -34,8 +34,16 @@ public sealed class HelperHost : IDisposable
     public bool Connected => _pipe?.IsConnected == true;
 
     /// <summary>Ensures a helper is running in the user's session and connected.
-    /// False when there is no user session or the helper could not be started and verified.</summary>
+    /// False when there is no user session or the helper could not be started and verified.
+    /// Held under the same lock as requests, so no caller resets the pipe another one is using.</summary>
     public async Task<bool> EnsureAsync(CancellationToken ct)
+    {
+        await _io.WaitAsync(ct);
+        try { return await ConnectAsync(ct); }
+        finally { _io.Release(); }
+    }
+
+    private async Task<bool> ConnectAsync(CancellationToken ct)
     {
         if (Connected && _helperPid > 0 && ProcessAlive(_helperPid)) return true;
         // No user at the console, or a start was tried less than 5 s ago — we come back next tick.
@@ -82,11 +90,10 @@ public sealed class HelperHost : IDisposable
     public async Task<HelperProtocol.Response> RequestAsync(string op,
         Dictionary<string, string>? args, TimeSpan? timeout = null, CancellationToken ct = default)
     {
-        if (!await EnsureAsync(ct)) return new HelperProtocol.Response { Ok = false, Error = "no user session on screen" };
-
         await _io.WaitAsync(ct);
         try
         {
+            if (!await ConnectAsync(ct)) return new HelperProtocol.Response { Ok = false, Error = "no user session on screen" };
             var req = new HelperProtocol.Request { Id = Interlocked.Increment(ref _nextId), Op = op, Args = args };
             await _writer!.WriteLineAsync(JsonSerializer.Serialize(req).AsMemory(), ct);
             var resp = await ReadAsync(timeout ?? TimeSpan.FromSeconds(10), ct);

@@ -143,8 +143,8 @@ public static class WindowsUpdate
                 {
                     dynamic h = hist.Item(i);
                     if ((int)h.ResultCode != 2) continue;
-                    // History dates are converted to UTC and written as millis.
-                    st["last_install"] = new DateTimeOffset(((DateTime)h.Date).ToUniversalTime()).ToUnixTimeMilliseconds();
+                    // History dates already are UTC (of unspecified kind) and are written as millis.
+                    st["last_install"] = new DateTimeOffset(DateTime.SpecifyKind((DateTime)h.Date, DateTimeKind.Utc)).ToUnixTimeMilliseconds();
                     st["last_install_title"] = (string)h.Title;
                     break;
                 }
@@ -313,8 +313,8 @@ public static class WindowsUpdate
         {
             using var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(
                 Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-            if (hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired") != null) return true;
-            if (hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending") != null) return true;
+            using (var k = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\WindowsUpdate\Auto Update\RebootRequired")) if (k != null) return true;
+            using (var k = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\RebootPending")) if (k != null) return true;
             using var sm = hklm.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager");
             return sm?.GetValue("PendingFileRenameOperations") is string[] { Length: > 0 };
         }

@@ -196,7 +196,9 @@ public sealed class AppInstaller
         }) ?? throw new InvalidOperationException("installer did not start");
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         cts.CancelAfter(timeout ?? TimeSpan.FromMinutes(15));
-        await p.WaitForExitAsync(cts.Token);
+        try { await p.WaitForExitAsync(cts.Token); }
+        // Past the cap the installer is stopped, so the slot is not freed while it still runs.
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { p.Kill(true); throw; }
         return p.ExitCode;
     }
 
@@ -214,7 +216,8 @@ public sealed class AppInstaller
         {
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromMinutes(15));
-            await p.WaitForExitAsync(cts.Token);
+            try { await p.WaitForExitAsync(cts.Token); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { p.Kill(true); throw; }
             try { return p.ExitCode; }
             catch { return 0; }
         }

@@ -65,12 +65,13 @@ public static class Authenticode
     /// <summary>
     /// Is one of the subject's RDNs exactly `CN={cn}`? Compared per RDN, not with
     /// `Subject.Contains` — `CN=DRATANO LLC X` must not pass as ours, and
-    /// `CN=Impostor, O=CN=DRATANO LLC` neither.
+    /// `CN=Impostor, O=CN=DRATANO LLC` neither. The name is parsed, not split at commas,
+    /// so a quoted value holding commas stays one RDN.
     /// </summary>
     public static bool SubjectIsPublisher(string subject, string cn) =>
-        subject.Split(',')
-            .Select(p => p.Trim())
-            .Any(p => string.Equals(p, "CN=" + cn, StringComparison.Ordinal));
+        new X500DistinguishedName(subject).EnumerateRelativeDistinguishedNames()
+            .Any(r => !r.HasMultipleElements && r.GetSingleElementType().Value == "2.5.4.3"
+                      && string.Equals(r.GetSingleElementValue(), cn, StringComparison.Ordinal));
 
     private static int WinVerify(string file)
     {
@@ -88,15 +89,16 @@ public static class Authenticode
                 cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
                 dwUIChoice = 2,           // WTD_UI_NONE — a SYSTEM process must not
                                           // be able to surface a dialog
-                fdwRevocationChecks = 0,  // WTD_REVOKE_NONE
+                fdwRevocationChecks = 1,  // WTD_REVOKE_WHOLECHAIN
                 dwUnionChoice = 1,        // WTD_CHOICE_FILE
                 pFile = fileInfoPtr,
-                dwProvFlags = 0x00000010, // WTD_REVOCATION_CHECK_NONE
+                dwProvFlags = 0x00000080, // WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT
             };
             return WinVerifyTrust(new IntPtr(-1), ActionGenericVerifyV2, ref data);
         }
         finally
         {
+            Marshal.DestroyStructure<WINTRUST_FILE_INFO>(fileInfoPtr);   // the path string StructureToPtr allocated
             Marshal.FreeHGlobal(fileInfoPtr);
         }
     }

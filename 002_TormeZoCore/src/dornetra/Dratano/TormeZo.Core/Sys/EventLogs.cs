@@ -12,8 +12,8 @@ public static class EventLogs
     public sealed record Entry(int Id, DateTime Time, string Provider, string Message);
 
     /// <summary>Classify how the session before the newest boot start (6005) in this
-    /// newest-first list ended: planned (1074, with its message), clean (6006),
-    /// unexpected (41 / 6008 — power loss or crash).</summary>
+    /// newest-first list ended: planned (1074, with its message — logged before its 6006,
+    /// so found just past it), clean (6006), unexpected (41 / 6008 — power loss or crash).</summary>
     public static string BootReason(IReadOnlyList<Entry> newestFirst)
     {
         var start = -1;
@@ -29,7 +29,8 @@ public static class EventLogs
                 case 6005: return "unknown"; // an older start reached before any end
                 case 41 or 6008: return "unexpected (power loss or crash)";
                 case 1074: return "planned: " + Short(e.Message);
-                case 6006: return "clean shutdown";
+                case 6006: return i + 1 < newestFirst.Count && newestFirst[i + 1].Id == 1074
+                    ? "planned: " + Short(newestFirst[i + 1].Message) : "clean shutdown";
             }
         }
         return "unknown";
@@ -52,7 +53,7 @@ public static class EventLogs
             var query = new EventLogQuery(log, PathType.LogName, xpath) { ReverseDirection = true };
             using var reader = new EventLogReader(query);
             EventRecord? rec;
-            while ((rec = reader.ReadEvent()) != null && list.Count < max)
+            while (list.Count < max && (rec = reader.ReadEvent()) != null)
                 using (rec)
                 {
                     string msg;

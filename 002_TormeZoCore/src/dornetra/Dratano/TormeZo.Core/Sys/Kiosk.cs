@@ -4,7 +4,7 @@ namespace TormeZo.Core.Sys;
 
 /// <summary>Kiosk mode: no sleep / hibernate / monitor turn-off, no screensaver,
 /// and Windows notification toasts off for the signed-in console user. The
-/// `off` path turns the screensaver and toasts back on.</summary>
+/// `off` path turns the screensaver (with the user's own timeout) and toasts back on.</summary>
 public static class Kiosk
 {
     /// <summary>`powercfg /change` sets to 0 = never:
@@ -33,7 +33,13 @@ public static class Kiosk
             {
                 if (d == null) return "failed: user settings not loaded";
                 d.SetValue("ScreenSaveActive", on ? "0" : "1");
-                if (on) d.SetValue("ScreenSaveTimeOut", "0");
+                if (on)
+                {
+                    // Kept aside so that `off` can put the user's own timeout back.
+                    if (d.GetValue("ScreenSaveTimeOut") is string t && t != "0") d.SetValue("TormeZoScreenSaveTimeOut", t);
+                    d.SetValue("ScreenSaveTimeOut", "0");
+                }
+                else if (d.GetValue("TormeZoScreenSaveTimeOut") is string t) d.SetValue("ScreenSaveTimeOut", t);
             }
             using (var k = Registry.Users.CreateSubKey(sid + @"\Software\Microsoft\Windows\CurrentVersion\PushNotifications"))
                 k.SetValue("ToastEnabled", on ? 0 : 1, RegistryValueKind.DWord);

@@ -288,7 +288,11 @@ public sealed class NetConfig
         var gw = ip.GatewayAddresses.FirstOrDefault(g => g.Address.AddressFamily == AddressFamily.InterNetwork)
             ?.Address.ToString();
         var dns = ip.DnsAddresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork).Select(a => a.ToString()).ToList();
-        return new IpBackup(n.Name, dhcpOn, v4?.Address.ToString(), v4?.PrefixLength ?? 24, gw, dns, dhcpOn);
+        // DNS servers set by hand stand in the adapter's NameServer value; DHCP-given ones do not.
+        var manualDns = Microsoft.Win32.Registry.GetValue(
+            @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + n.Id, "NameServer", null) as string;
+        return new IpBackup(n.Name, dhcpOn, v4?.Address.ToString(), v4?.PrefixLength ?? 24, gw, dns,
+            dhcpOn && string.IsNullOrWhiteSpace(manualDns));
     }
 
     private static async Task<string?> ApplyAsync(string iface, bool isStatic, string? ip, int prefix,
