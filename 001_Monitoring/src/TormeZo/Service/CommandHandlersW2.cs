@@ -199,6 +199,7 @@ public static class CommandHandlersW2
             var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, exe), args)
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
             using var p = Process.Start(psi)!;
+            using var stop = ct.Register(() => { try { p.Kill(true); } catch { } });   // a cancelled report leaves no tool behind
             var output = await p.StandardOutput.ReadToEndAsync(ct);
             await p.WaitForExitAsync(ct);
             return output;

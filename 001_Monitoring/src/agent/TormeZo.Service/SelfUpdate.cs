@@ -99,6 +99,7 @@ public static class SelfUpdate
         if (agent.State.LastSelfUpdateTried == latest
             && agent.State.LastSelfUpdateTriedUtc is { } t
             && DateTime.UtcNow - t < TimeSpan.FromHours(6)) return true;
+        if (agent.State.LastSelfUpdateTried != latest) agent.State.SelfUpdateQuickRetries = 0;   // a new release gets its own quick retries
         agent.State.LastSelfUpdateTried = latest;
         agent.State.LastSelfUpdateTriedUtc = DateTime.UtcNow;
         agent.State.Save();
@@ -126,7 +127,7 @@ public static class SelfUpdate
             Process.Start(new ProcessStartInfo(file, "/S /UPDATE") { UseShellExecute = false, CreateNoWindow = true });
             return true;
         }
-        catch (Exception e)
+        catch (Exception e) when (!ct.IsCancellationRequested)
         {
             await Report(agent, latest.Value, "error: " + e.Message, ct);
             return false;

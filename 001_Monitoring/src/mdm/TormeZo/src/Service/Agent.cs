@@ -34,6 +34,7 @@ public sealed class Agent : BackgroundService
     public string Dev => "mdm/devices/" + Id.Mac;
     private readonly CommandDispatcher _dispatcher;
     private bool _kioskApplied;
+    private readonly SemaphoreSlim _kioskGate = new(1, 1);   // one kiosk apply at a time
     private readonly Channel<string> _commands = Channel.CreateUnbounded<string>();
     private readonly SemaphoreSlim _appListNow = new(0, 1);
     private readonly object _usageGate = new();
@@ -271,14 +272,20 @@ public sealed class Agent : BackgroundService
 
     private async Task ApplyKioskAsync(bool on, CancellationToken ct)
     {
-        var state = Kiosk.Apply(on);
-        _kioskApplied = !state.StartsWith("failed");
-        await Db.PatchAsync(Dev, new Dictionary<string, object?>
+        await _kioskGate.WaitAsync(ct);
+        try
         {
-            ["kiosk_state"] = state.StartsWith("failed") ? "failed" : state,
-            ["kiosk_state_detail"] = state,
-            ["kiosk_state_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-        }, ct);
+            if (on != State.Kiosk) return;   // a newer kiosk_mode came in while this one waited
+            var state = Kiosk.Apply(on);
+            _kioskApplied = !state.StartsWith("failed");
+            await Db.PatchAsync(Dev, new Dictionary<string, object?>
+            {
+                ["kiosk_state"] = state.StartsWith("failed") ? "failed" : state,
+                ["kiosk_state_detail"] = state,
+                ["kiosk_state_at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
+            }, ct);
+        }
+        finally { _kioskGate.Release(); }
     }
 
     /// <summary>§2.2.6 — rotation_lock / display_rotation: helper rotates ALL monitors.</summary>
