@@ -120,7 +120,11 @@ internal sealed class Ops(SynchronizationContext ui)
         if (staged)
         {
             var r = Native.ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero);
-            if (r == Native.DISP_CHANGE_RESTART) return Ok($"rotated to {dmdo * 90}° after a restart: {string.Join(", ", done)}");
+            if (r == Native.DISP_CHANGE_RESTART)
+            {
+                var later = $"rotated to {dmdo * 90}° after a restart: {string.Join(", ", done)}";
+                return failed.Count == 0 ? Ok(later) : Fail(later + "; failed: " + string.Join(", ", failed));
+            }
             if (r != Native.DISP_CHANGE_SUCCESSFUL) return Fail($"applying the rotation failed (code {r})");
         }
         if (done.Count == 0 && failed.Count == 0) return Fail("no display attached");
