@@ -117,18 +117,15 @@ internal sealed class Ops(SynchronizationContext ui)
             if (r == Native.DISP_CHANGE_SUCCESSFUL) { done.Add(d.DeviceName); staged = true; }
             else failed.Add($"{d.DeviceName} (code {r})");
         }
+        var restart = false;
         if (staged)
         {
             var r = Native.ChangeDisplaySettingsEx(null, IntPtr.Zero, IntPtr.Zero, 0, IntPtr.Zero);
-            if (r == Native.DISP_CHANGE_RESTART)
-            {
-                var later = $"rotated to {dmdo * 90}° after a restart: {string.Join(", ", done)}";
-                return failed.Count == 0 ? Ok(later) : Fail(later + "; failed: " + string.Join(", ", failed));
-            }
-            if (r != Native.DISP_CHANGE_SUCCESSFUL) return Fail($"applying the rotation failed (code {r})");
+            restart = r == Native.DISP_CHANGE_RESTART;
+            if (!restart && r != Native.DISP_CHANGE_SUCCESSFUL) return Fail($"applying the rotation failed (code {r})");
         }
         if (done.Count == 0 && failed.Count == 0) return Fail("no display attached");
-        var text = $"rotated to {dmdo * 90}°: {(done.Count > 0 ? string.Join(", ", done) : "none")}";
+        var text = $"rotated to {dmdo * 90}°{(restart ? " after a restart" : "")}: {(done.Count > 0 ? string.Join(", ", done) : "none")}";
         return failed.Count == 0 ? Ok(text) : Fail(text + "; failed: " + string.Join(", ", failed));
     }
 

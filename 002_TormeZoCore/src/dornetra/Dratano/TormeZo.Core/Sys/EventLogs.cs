@@ -29,8 +29,8 @@ public static class EventLogs
                 case 6005: return "unknown"; // an older start reached before any end
                 case 41 or 6008: return "unexpected (power loss or crash)";
                 case 1074: return "planned: " + Short(e.Message);
-                case 6006: return i + 1 < newestFirst.Count && newestFirst[i + 1].Id == 1074
-                    ? "planned: " + Short(newestFirst[i + 1].Message) : "clean shutdown";
+                case 6006 when i + 1 < newestFirst.Count && newestFirst[i + 1].Id == 1074: continue;
+                case 6006: return "clean shutdown";
             }
         }
         return "unknown";
