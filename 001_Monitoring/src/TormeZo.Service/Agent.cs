@@ -66,7 +66,7 @@ public sealed class Agent : BackgroundService
         Fallback = new FirebaseFallback(this);
         Net = new TormeZo.Core.Net.NetConfig(Db, Id.Mac, TormeZo.Core.Net.DeviceKey.Load());
         _dispatcher = CommandHandlers.Build(this);
-        CommandHandlersW2.Register(_dispatcher, this);
+        CommandHandlers.Register(_dispatcher, this);
         LicenseHandlers.Register(_dispatcher, this);
     }
 

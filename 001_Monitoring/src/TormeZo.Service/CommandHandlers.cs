@@ -7,9 +7,9 @@ using TormeZo.Core.Sys;
 
 namespace TormeZo.Service;
 
-/// <summary>The base command set (§5): reboot, block/unblock and the helper's input commands.
-/// CommandHandlersW2 and LicenseHandlers register the rest into the same dispatcher.</summary>
-public static class CommandHandlers
+/// <summary>The base command set: reboot, block/unblock and the helper's input commands.
+/// Register (CommandHandlers.Maintenance.cs) and LicenseHandlers add the rest to the same dispatcher.</summary>
+public static partial class CommandHandlers
 {
     public static CommandDispatcher Build(Agent a)
     {

@@ -8,10 +8,10 @@ using TormeZo.Core.Sys;
 
 namespace TormeZo.Service;
 
-/// <summary>Additional command handlers, registered into a CommandDispatcher. Every shell-out
-/// here uses exe paths rooted at System32 so the service doesn't depend on PATH.</summary>
-public static class CommandHandlersW2
+public static partial class CommandHandlers
 {
+    /// <summary>Additional command handlers, registered into a CommandDispatcher. Every shell-out
+    /// here uses exe paths rooted at System32 so the service doesn't depend on PATH.</summary>
     public static void Register(CommandDispatcher d, Agent a)
     {
         // ── Stream ──
