@@ -6,25 +6,25 @@ using TormeZo.Service;
 /// </summary>
 class Program
 {
-    static void Main(string[] _args)
+    static void Main(string[] args)
     {
-        var _console = _args.Contains("--console");
+        var console = args.Contains("--console");
 
-        if (_console)
+        if (console)
         {
             Log.Echo = Console.WriteLine;
         }
 
-        var _builder = Host.CreateApplicationBuilder(_args);
+        var builder = Host.CreateApplicationBuilder(args);
 
-        _builder.Services.AddWindowsService(o => o.ServiceName = @"TormeZo");
+        builder.Services.AddWindowsService(o => o.ServiceName = "TormeZo");
 
-        _builder.Services.AddHostedService<Agent>();
+        builder.Services.AddHostedService<Agent>();
 
-        _builder.Logging.ClearProviders();
+        builder.Logging.ClearProviders();
 
-        var _host = _builder.Build();
+        var host = builder.Build();
 
-        _host.Run();
+        host.Run();
     }
 }

@@ -208,9 +208,9 @@ public sealed class AppInstaller
     /// </summary>
     private static async Task<int> RunAsUserAsync(string exe, string args, CancellationToken ct)
     {
-        var handled = SessionLauncher.Start(exe, args, null, true);
+        var pid = SessionLauncher.Start(exe, args, null, true);
         Process p;
-        try { p = Process.GetProcessById(handled); }
+        try { p = Process.GetProcessById(pid); }
         catch (ArgumentException) { return 0; }   // gone before it could be observed
         using (p)
         {

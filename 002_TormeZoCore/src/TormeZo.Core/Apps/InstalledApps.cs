@@ -103,7 +103,7 @@ public static class InstalledApps
     /// <c>"C:\a b\x.exe" /S</c> → (<c>C:\a b\x.exe</c>, <c>/S</c>). Unquoted, the path may still hold spaces
     /// (<c>C:\Program Files\x\un.exe /S</c>), so it ends after the first word ending in .exe, else at the first space.
     /// </summary>
-    public static (string, string) SplitCommand(string commandLine)
+    public static (string Exe, string Args) SplitCommand(string commandLine)
     {
         var s = commandLine.Trim();
         if (s.StartsWith('"'))

@@ -72,10 +72,10 @@ public static class PlayerProbe
             var exe = Path.Combine(dir.Trim('"'), "DRATANO PLAYER.exe");
             if (File.Exists(exe)) return exe;
         }
-        var unstr = app?.UninstallString;
-        if (unstr != null)
+        var uninstallString = app?.UninstallString;
+        if (uninstallString != null)
         {
-            var loc = Path.GetDirectoryName(Apps.InstalledApps.SplitCommand(unstr).Item1);
+            var loc = Path.GetDirectoryName(Apps.InstalledApps.SplitCommand(uninstallString).Exe);
             if (loc != null && File.Exists(Path.Combine(loc, "DRATANO PLAYER.exe"))) return Path.Combine(loc, "DRATANO PLAYER.exe");
         }
         var probe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ProcessName, "DRATANO PLAYER.exe");

@@ -21,16 +21,16 @@ namespace TormeZo.Core.Sys
             {
                 using var k = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                                   .OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion")!;
-                var build = Sg(k, "CurrentBuildNumber");
-                int.TryParse(Sg(k, "UBR"), out var ubr);
-                return new OsInfo(OsName(Sg(k, "ProductName"), build), Sg(k, "EditionID"),
-                                  Sg(k, "DisplayVersion"), build, ubr,
+                var build = StringValue(k, "CurrentBuildNumber");
+                int.TryParse(StringValue(k, "UBR"), out var ubr);
+                return new OsInfo(OsName(StringValue(k, "ProductName"), build), StringValue(k, "EditionID"),
+                                  StringValue(k, "DisplayVersion"), build, ubr,
                                   RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant());
             }
             catch { return new OsInfo("Windows", "", "", Environment.OSVersion.Version.Build.ToString(), 0, "x64"); }
         }
 
-        internal static string Sg(RegistryKey k, string name) => k?.GetValue(name)?.ToString() ?? "";
+        internal static string StringValue(RegistryKey k, string name) => k?.GetValue(name)?.ToString() ?? "";
 
         // the registry ProductName still says Windows 10 on Windows 11 builds
         public static string OsName(string productName, string build)

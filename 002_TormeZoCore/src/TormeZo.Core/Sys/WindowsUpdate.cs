@@ -68,7 +68,7 @@ public static class WindowsUpdate
         int found = (int)r.Updates.Count;
         if (found == 0) return "no updates";
 
-        var ok = (dynamic)Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.UpdateColl"))!;
+        dynamic toInstall = Activator.CreateInstance(Type.GetTypeFromProgID("Microsoft.Update.UpdateColl"))!;
         int left = 0;
         for (int i = 0; i < found; i++)
         {
@@ -76,10 +76,10 @@ public static class WindowsUpdate
             bool skip = !includeUpgrades && IsUpgrade((string)u.Title, Categories(u));
             if (skip) { left++; continue; }
             try { if (!(bool)u.EulaAccepted) u.AcceptEula(); } catch { }
-            ok.Add(u);
+            toInstall.Add(u);
         }
 
-        int n = (int)ok.Count;
+        int n = (int)toInstall.Count;
         if (n == 0)
             return left > 0
                 ? $"nothing to install ({left} Windows upgrade(s) left - wu_install:all installs them)"
@@ -87,12 +87,12 @@ public static class WindowsUpdate
 
         progress?.Invoke($"downloading {n} update(s)");
         var dl = s.CreateUpdateDownloader();
-        dl.Updates = ok;
+        dl.Updates = toInstall;
         dl.Download();
 
         progress?.Invoke($"installing {n} update(s)");
         var inst = s.CreateUpdateInstaller();
-        inst.Updates = ok;
+        inst.Updates = toInstall;
         dynamic r2 = inst.Install();
 
         int result = (int)r2.ResultCode;
