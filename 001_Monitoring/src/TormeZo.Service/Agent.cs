@@ -6,6 +6,7 @@ using TormeZo.Core.Apps;
 using TormeZo.Core.Commands;
 using TormeZo.Core.Identity;
 using TormeZo.Core.Ipc;
+using TormeZo.Core.Net;
 using TormeZo.Core.Rtdb;
 using TormeZo.Core.Sys;
 using TormeZo.Core.Upload;
@@ -25,7 +26,7 @@ public sealed class Agent : BackgroundService
     public Reporter Reporter { get; }
     public AgentState State { get; }
     public LiveStream Stream { get; }
-    public TormeZo.Core.Net.NetConfig Net { get; }
+    public NetConfig Net { get; }
     public FirebaseFallback Fallback { get; }
     public CancellationToken StoppingToken { get; private set; }
     /// <summary>The MDM API base (TORMEZO_API_URL).</summary>
@@ -64,7 +65,7 @@ public sealed class Agent : BackgroundService
         State = AgentState.Load();
         Stream = new LiveStream(this);
         Fallback = new FirebaseFallback(this);
-        Net = new TormeZo.Core.Net.NetConfig(Db, Id.Mac, TormeZo.Core.Net.DeviceKey.Load());
+        Net = new NetConfig(Db, Id.Mac, DeviceKey.Load());
         _dispatcher = CommandHandlers.Build(this);
         CommandHandlers.Register(_dispatcher, this);
         LicenseHandlers.Register(_dispatcher, this);
@@ -240,11 +241,11 @@ public sealed class Agent : BackgroundService
     {
         if (v is not JsonValue jv || !int.TryParse(jv.ToString(), out var percent)) return;
         percent = Math.Clamp(percent, 0, 100);
-        TormeZo.Core.Sys.Audio.State now = TormeZo.Core.Sys.Audio.Read();
+        var now = Audio.Read();
         if (!now.HasDevice || now.Percent == percent) return;
         try
         {
-            TormeZo.Core.Sys.Audio.SetPercent(percent);
+            Audio.SetPercent(percent);
             Log.Info($"volume_level {now.Percent} -> {percent} %");
             await PushAudioAsync(ct);
         }
@@ -355,7 +356,7 @@ public sealed class Agent : BackgroundService
     /// <summary>Device security telemetry snapshot (2.2.4).</summary>
     public async Task PushSecurityAsync(CancellationToken ct)
     {
-        var names = TormeZo.Core.Apps.InstalledApps.All()
+        var names = InstalledApps.All()
             .Select(x => x.Name).ToList();
         var status = await Task.Run(() => SecurityStatus.Collect(names), ct);
         await Db.PutAsync(Dev + "/security", status, ct);
@@ -377,15 +378,13 @@ public sealed class Agent : BackgroundService
     {
         try
         {
-            var pending = await Task.Run(TormeZo.Core.Sys.WindowsUpdate.Scan, ct);
-            var status = TormeZo.Core.Sys.WindowsUpdate.Status(pending);
+            var pending = await Task.Run(WindowsUpdate.Scan, ct);
+            var status = WindowsUpdate.Status(pending);
             status["installing"] = _wuInstalling == 1;
             status["pending_updates"] = pending.Count(p => !p.Upgrade);
             if (status["reboot_pending"] is true)
             {
-                var since = State.RebootPendingSinceUtc ?? DateTime.UtcNow;
-                if (State.RebootPendingSinceUtc == null)
-                { State.RebootPendingSinceUtc = since; }
+                State.RebootPendingSinceUtc ??= DateTime.UtcNow;
                 status["reboot_pending_since"] = new DateTimeOffset(State.RebootPendingSinceUtc.Value).ToUnixTimeMilliseconds();
             }
             else State.RebootPendingSinceUtc = null;
@@ -423,31 +422,31 @@ public sealed class Agent : BackgroundService
             try
             {
                 // Feature upgrade left broken by an earlier attempt => clean it first.
-                if (includeUpgrades && TormeZo.Core.Sys.WindowsUpdate.UpgradeBroken())
+                if (includeUpgrades && WindowsUpdate.UpgradeBroken())
                 {
                     SetWuInstallStatus("Windows upgrade: removing a failed earlier attempt (a few minutes)...", ct);
-                    var clean = TormeZo.Core.Sys.WindowsUpdate.CleanFailedUpgrade();
+                    var clean = WindowsUpdate.CleanFailedUpgrade();
                     Log.Info("Windows upgrade: " + clean);
                     if (clean.StartsWith("error"))
                     { SetWuInstallStatus("Windows upgrade: " + clean, ct); return; }
                     SetWuInstallStatus("Windows upgrade: " + clean + " - preparing again", ct);
                 }
-                var text = TormeZo.Core.Sys.WindowsUpdate.InstallAll(s => SetWuInstallStatus(s, ct), includeUpgrades);
+                var text = WindowsUpdate.InstallAll(s => SetWuInstallStatus(s, ct), includeUpgrades);
                 // Feature upgrade: wait up to 10 min for Windows setup to start, then while
                 // setup runs (up to 150 min) for the upgrade to be staged.
                 if (includeUpgrades)
                 {
                     var wait = DateTime.UtcNow;
-                    while (!TormeZo.Core.Sys.WindowsUpdate.UpgradeStaged()
-                        && !TormeZo.Core.Sys.WindowsUpdate.SetupRunning())
+                    while (!WindowsUpdate.UpgradeStaged()
+                        && !WindowsUpdate.SetupRunning())
                     {
                         if (DateTime.UtcNow - wait >= TimeSpan.FromMinutes(10))
                             break;
                         SetWuInstallStatus("Windows upgrade: waiting for Windows setup to start (" + (int)(DateTime.UtcNow - wait).TotalMinutes + " min) - do NOT send Reboot", ct);
                         await Task.Delay(TimeSpan.FromSeconds(30), ct);
                     }
-                    while (!TormeZo.Core.Sys.WindowsUpdate.UpgradeStaged()
-                        && TormeZo.Core.Sys.WindowsUpdate.SetupRunning()
+                    while (!WindowsUpdate.UpgradeStaged()
+                        && WindowsUpdate.SetupRunning()
                         && DateTime.UtcNow - wait < TimeSpan.FromMinutes(150))
                     {
                         SetWuInstallStatus(
@@ -455,7 +454,7 @@ public sealed class Agent : BackgroundService
                         await Task.Delay(TimeSpan.FromMinutes(1), ct);
                     }
                     // The upgrade is not staged until the files are on disk.
-                    text = TormeZo.Core.Sys.WindowsUpdate.UpgradeStaged()
+                    text = WindowsUpdate.UpgradeStaged()
                         ? "Windows upgrade prepared - send Reboot ONCE to install it (PC offline 30-90 min, restarts several times)"
                         : text + " (Windows upgrade not prepared yet - run Upgrade Windows again later)";
                 }
@@ -568,7 +567,7 @@ public sealed class Agent : BackgroundService
         var watch = _watch;
         var all = InstalledApps.All();
         var device = InstalledApps.Watched(all, watch).Select(a => a.ToAppInfo())
-            .ToList<Dictionary<string, object>>();
+            .ToList();
         if (!device.Any(a => (string)a["packageName"] == "net.dratano.windows.monitoring"))
             device.Add(new Dictionary<string, object>
             {

@@ -41,7 +41,7 @@ public static class SelfUpdate
                     ["status"] = "error: still " + AgentInfo.Version
                                + " after the installer - " + (quick
                                    ? $"retry {agent.State.SelfUpdateQuickRetries}/3 in a few minutes"
-                                   : "next try in 6 h")?.ToString(),
+                                   : "next try in 6 h"),
                     ["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
                 }, ct);
                 Log.Warn($"self-update to {to}: the installer left {AgentInfo.Version} (quick retry: {quick})");

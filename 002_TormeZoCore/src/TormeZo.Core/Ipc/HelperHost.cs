@@ -83,7 +83,7 @@ public sealed class HelperHost : IDisposable
                 Encoding.ASCII.GetBytes(hello.Text ?? ""), Encoding.ASCII.GetBytes(_token)))
         { Log.Warn("helper hello refused"); Reset(); return false; }
 
-        Log.Info($"helper connected (pid {_helperPid}, user {Sys.SystemInfo.ConsoleUser()})");
+        Log.Info($"helper connected (pid {_helperPid}, user {SystemInfo.ConsoleUser()})");
         return true;
     }
 
@@ -127,7 +127,7 @@ public sealed class HelperHost : IDisposable
             PipeAccessRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null),
             PipeAccessRights.ReadWrite, AccessControlType.Allow));
-        return NamedPipeServerStreamAcl.Create("dratano-monitoring-helper", PipeDirection.InOut, 1,
+        return NamedPipeServerStreamAcl.Create(HelperProtocol.PipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.FirstPipeInstance,
             64 * 1024, 64 * 1024, security);
     }

@@ -124,7 +124,7 @@ public sealed class NetConfig
             ["networks"] = nets.Select(x => new Dictionary<string, object?>
             {
                 ["ssid"] = x.Ssid,
-                ["level"] = Sys.NetInfo.SignalToRssi(x.SignalPercent),
+                ["level"] = NetInfo.SignalToRssi(x.SignalPercent),
                 ["signal"] = x.SignalPercent,
                 ["security"] = x.Security,
             }).ToList(),
@@ -165,7 +165,7 @@ public sealed class NetConfig
         var hidden = o["hidden"]?.GetValue<bool>() ?? false;
         if (ssid.Length is 0 or > 32) return (false, "SSID missing or too long");
         if (sec == "EAP") return (false, "enterprise (EAP) Wi-Fi is not supported from the dashboard");
-        var password = (string?)null;
+        string? password = null;
         var enc = o["pw_enc"]?.ToString();
         if (!string.IsNullOrEmpty(enc))
         {
@@ -194,7 +194,6 @@ public sealed class NetConfig
             var ip = WifiIp();
             if (now?.Ssid == ssid && ip is not null && await ReachableAsync(ip, ct))
                 return (true, $"connected to {ssid} ({ip})");
-            ip = null;
         }
         if (oldXml is not null) Wlan.RestoreProfile(oldXml);
         else Wlan.DeleteProfile(ssid);

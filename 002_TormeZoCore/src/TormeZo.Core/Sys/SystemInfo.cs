@@ -124,8 +124,8 @@ namespace TormeZo.Core.Sys
         {
             if (!Native.GetSystemPowerStatus(out var p)) return (null, null, false);
             bool hasBattery = p.BatteryFlag != 128 && p.BatteryFlag != 255;
-            bool? ac = p.ACLineStatus == 1 ? true : p.ACLineStatus == 0 ? false : (bool?)null;
-            int? pct = hasBattery && p.BatteryLifePercent <= 100 ? p.BatteryLifePercent : (int?)null;
+            bool? ac = p.ACLineStatus == 1 ? true : p.ACLineStatus == 0 ? false : null;
+            int? pct = hasBattery && p.BatteryLifePercent <= 100 ? p.BatteryLifePercent : null;
             return (ac, pct, hasBattery);
         }
 
