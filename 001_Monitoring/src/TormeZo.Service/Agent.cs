@@ -14,7 +14,7 @@ using TormeZo.Core.Session;
 
 namespace TormeZo.Service;
 
-/// <summary>The monitoring agent. Windows spec §3-§7.</summary>
+/// <summary>The monitoring agent.</summary>
 public sealed class Agent : BackgroundService
 {
     public DeviceIdentity Id { get; }
@@ -40,7 +40,7 @@ public sealed class Agent : BackgroundService
     private readonly SemaphoreSlim _appListNow = new(0, 1);
     private readonly object _usageGate = new();
     private int? _lastRotation;
-    private int _wuInstalling;                  // §6.7: interlocked guard
+    private int _wuInstalling;                  // interlocked guard
     private Dictionary<string, object> _wuInstallStatus;  // last install status
     public int UpgradeFinalizing;               // set while a Windows upgrade is being finalized -
                                                 // no new install is started then
@@ -76,7 +76,7 @@ public sealed class Agent : BackgroundService
         await Task.Yield();
         StoppingToken = ct;
 
-        // §7 – start record first (retried until it lands).
+        // Start record first (retried until it lands).
         await RetryUntilAsync(() => Reporter.PushStartRecordAsync(ct), "start record", ct);
         try { await Net.PublishCapsAsync(ct); }
         catch (Exception e) { Log.Warn("net caps: " + e.Message); }
@@ -84,7 +84,7 @@ public sealed class Agent : BackgroundService
 
         var loops = new List<Task>
         {
-            // §3.3 – heartbeat 10 s + fallback on failure
+            // heartbeat 10 s + fallback on failure
             Loop("heartbeat", TimeSpan.Zero, TimeSpan.FromSeconds(10), async t =>
             {
                 var ok = await Reporter.HeartbeatAsync(t);
@@ -92,40 +92,40 @@ public sealed class Agent : BackgroundService
                 else await Fallback.HeartbeatFailedAsync(t);
                 return ok;
             }, ct),
-            // §3.6 – keep awake 20 s after start, then every 6 h
+            // keep awake 20 s after start, then every 6 h
             Loop("keep_awake", TimeSpan.FromSeconds(20), TimeSpan.FromHours(6), Kiosk.KeepAwakeAsync, ct),
-            // §3.6 – kiosk enforcement 1 min after start, then every 10 min
+            // kiosk enforcement 1 min after start, then every 10 min
             Loop("kiosk", TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(10), async t =>
             {
                 if (State.Kiosk) await ApplyKioskAsync(true, t);
                 return true;
             }, ct),
-            // §3.6 – kiosk_mode live stream
+            // kiosk_mode live stream
             FieldStream("kiosk_mode", v => OnKioskModeAsync(v, ct), ct),
-            // §3.3 – device_data 5 s after start, then every 10 min
+            // device_data 5 s after start, then every 10 min
             Loop("device_data", TimeSpan.FromSeconds(5), TimeSpan.FromMinutes(10), async t =>
             {
                 await Reporter.PushDeviceDataAsync(t);
                 return true;
             }, ct),
-            // §3.10 – app_list
+            // app_list
             AppListLoop(ct),
-            // §3.1 – command stream + worker
+            // command stream + worker
             CommandStreamAsync(ct),
             CommandWorkerAsync(ct),
-            // §3.9 – helper maintenance
+            // helper maintenance
             Loop("helper", TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(30), HelperTickAsync, ct),
-            // §3.9 – local player watchdog
+            // local player watchdog
             Loop("player", TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(20), t => PlayerWatchdog.TickAsync(this, t), ct),
-            // §6.6 – self-update poll
+            // self-update poll
             Loop("self_update", TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(30), t => SelfUpdate.CheckAsync(this, t), ct),
             StoreStream($"mdm/app_store/{AgentInfo.StoreKey("net.dratano.windows.monitoring")}/latestVersionCode", "latest",
                 v => SelfUpdate.OnLatestChangedAsync(this, v is JsonValue jv && int.TryParse(jv.ToString(), out var c) ? c : null, ct), ct),
-            // §6.7 – player app auto-update
+            // player app auto-update
             StoreStream($"mdm/app_store/{AgentInfo.StoreKey("net.dratano.windows")}/latestVersionCode", "player_latest",
                 v => PlayerUpdate.OnLatestChangedAsync(this, v is JsonValue jv && int.TryParse(jv.ToString(), out var c) ? c : null, ct), ct),
             Loop("player_update", TimeSpan.FromMinutes(3), TimeSpan.FromMinutes(15), t => PlayerUpdate.CheckAsync(this, t), ct),
-            // 2.2.3 – speaker + monitors 40 s after start, then every 10 min
+            // speaker + monitors 40 s after start, then every 10 min
             Loop("audio_displays", TimeSpan.FromSeconds(40), TimeSpan.FromMinutes(10), async t =>
             {
                 await PushAudioAsync(t);
@@ -138,26 +138,26 @@ public sealed class Agent : BackgroundService
                 await PushDataUsageAsync(t);
                 return true;
             }, ct),
-            // 2.2.4 – security telemetry 3 min after start, then every hour
+            // security telemetry 3 min after start, then every hour
             Loop("security", TimeSpan.FromMinutes(3), TimeSpan.FromHours(1), async t =>
             {
                 await PushSecurityAsync(t);
                 return true;
             }, ct),
-            // 2.2.4 – hardware fingerprint (once a day)
+            // hardware fingerprint (once a day)
             Loop("hw_fingerprint", TimeSpan.FromMinutes(2), TimeSpan.FromDays(1), async t =>
             {
                 await Db.PutAsync(Dev + "/hw_fingerprint",
                     await Task.Run(HwFingerprint.Collect, t), t);
                 return true;
             }, ct),
-            // 2.2.5 – Windows Update every few hours
+            // Windows Update every few hours
             Loop("windows_update", TimeSpan.FromMinutes(5), TimeSpan.FromHours(6), async t =>
             {
                 await ScanWindowsUpdateAsync(t);
                 return true;
             }, ct),
-            // 3.2 – Net Settings requests
+            // Net Settings requests
             FieldStream("net_request", v => Net.OnRequestAsync(v, ct), ct),
             // volume + display rotation
             FieldStream("volume_level", v => OnVolumeLevelAsync(v, ct), ct),
@@ -168,7 +168,7 @@ public sealed class Agent : BackgroundService
         await Task.WhenAll(loops);
     }
 
-    /// <summary>Retry until it succeeds (start record, §7.1).</summary>
+    /// <summary>Retry until it succeeds (start record).</summary>
     private static async Task RetryUntilAsync(Func<Task<bool>> f, string what, CancellationToken ct)
     {
         var delay = TimeSpan.FromSeconds(5);
@@ -200,7 +200,7 @@ public sealed class Agent : BackgroundService
         catch (OperationCanceledException) { }
     }
 
-    /// <summary>§3.6 — a watched command field; <paramref name="onChange"/>
+    /// <summary>A watched command field; <paramref name="onChange"/>
     /// is invoked off the stream thread, one change at a time.</summary>
     private Task FieldStream(string field, Func<JsonNode, Task> onChange, CancellationToken ct)
     {
@@ -236,7 +236,7 @@ public sealed class Agent : BackgroundService
         return stream.RunAsync(ct);
     }
 
-    /// <summary>§3.7 — volume_level: set the Windows volume, 0–100 clamp, device must exist.</summary>
+    /// <summary>volume_level: set the Windows volume, 0–100 clamp, device must exist.</summary>
     private async Task OnVolumeLevelAsync(JsonNode? v, CancellationToken ct)
     {
         if (v is not JsonValue jv || !int.TryParse(jv.ToString(), out var percent)) return;
@@ -289,7 +289,7 @@ public sealed class Agent : BackgroundService
         finally { _kioskGate.Release(); }
     }
 
-    /// <summary>§2.2.6 — rotation_lock / display_rotation: helper rotates ALL monitors.</summary>
+    /// <summary>rotation_lock / display_rotation: helper rotates ALL monitors.</summary>
     private async Task OnRotationAsync(int? degrees, CancellationToken ct)
     {
         if (degrees is null || degrees == _lastRotation) return;
@@ -301,7 +301,7 @@ public sealed class Agent : BackgroundService
         await PushDisplaysAsync(ct);
     }
 
-    /// <summary>§3.3 audio: device name, has_device, percent, muted (+ updated_at).</summary>
+    /// <summary>Audio: device name, has_device, percent, muted (+ updated_at).</summary>
     public async Task PushAudioAsync(CancellationToken ct)
     {
         var a = Audio.Read();
@@ -315,7 +315,7 @@ public sealed class Agent : BackgroundService
         }, ct);
     }
 
-    /// <summary>§3.3 displays: always count+list (from the service); screens (EDID model/serial,
+    /// <summary>Displays: always count+list (from the service); screens (EDID model/serial,
     /// orientation, refresh) via the helper.</summary>
     public async Task PushDisplaysAsync(CancellationToken ct)
     {
@@ -353,7 +353,7 @@ public sealed class Agent : BackgroundService
         return $"data usage updated (today {day / 1048576.0:0.0} MB)";
     }
 
-    /// <summary>Device security telemetry snapshot (2.2.4).</summary>
+    /// <summary>Device security telemetry snapshot.</summary>
     public async Task PushSecurityAsync(CancellationToken ct)
     {
         var names = InstalledApps.All()
@@ -471,7 +471,7 @@ public sealed class Agent : BackgroundService
         return "Windows Update install started";
     }
 
-    // ------------------------------------------------- command pipeline §3.1/§5
+    // ------------------------------------------------- command pipeline
 
     /// <summary>Command stream → channel. No dedup (commands are deliberate; a retried/repeated
     /// value must execute again) and no debounce.</summary>
@@ -517,7 +517,7 @@ public sealed class Agent : BackgroundService
     /// <summary>Poke the app_list loop: the package state just changed by our own hand.</summary>
     public void RequestAppList() { if (_appListNow.CurrentCount == 0) _appListNow.Release(); }
 
-    /// <summary>§3.10 — every 15 s (or when poked) a signature pass over the installed programs;
+    /// <summary>Every 15 s (or when poked) a signature pass over the installed programs;
     /// the list is pushed only when that signature moved (and hourly).</summary>
     private async Task AppListLoop(CancellationToken ct)
     {
@@ -548,7 +548,7 @@ public sealed class Agent : BackgroundService
         catch (OperationCanceledException) { }
     }
 
-    /// <summary>§3.10 — apps_to_watch holds PACKAGE names; device list = matching installed
+    /// <summary>apps_to_watch holds PACKAGE names; device list = matching installed
     /// apps plus always our own entry; the installed count goes to mdm/app_inventory.</summary>
     public async Task PushAppListAsync(CancellationToken ct)
     {
@@ -577,7 +577,7 @@ public sealed class Agent : BackgroundService
                 ["versionName"] = AgentInfo.Version,
             });
         await Db.PutAsync(Dev + "/app_list", device, ct);
-        // 2.2.3 – the installed-application count for the dashboard.
+        // The installed-application count for the dashboard.
         await Db.PutAsync("mdm/app_inventory/" + Id.Mac, new Dictionary<string, object>
         {
             ["count"] = all.Count,
@@ -585,7 +585,7 @@ public sealed class Agent : BackgroundService
         }, ct);
     }
 
-    // ------------------------------------------------- helper maintenance §3.9
+    // ------------------------------------------------- helper maintenance
 
     private async Task<bool> HelperTickAsync(CancellationToken ct)
     {

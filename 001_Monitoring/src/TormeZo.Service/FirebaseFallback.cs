@@ -3,7 +3,7 @@ using TormeZo.Core;
 
 namespace TormeZo.Service;
 
-/// <summary>§3.3 — when the RTDB heartbeat keeps failing, the MDM API hears from the device
+/// <summary>When the RTDB heartbeat keeps failing, the MDM API hears from the device
 /// instead, so the dashboard can tell "RTDB unreachable" from "device offline".</summary>
 public sealed class FirebaseFallback(Agent agent)
 {

@@ -4,7 +4,7 @@ using TormeZo.Core.Player;
 
 namespace TormeZo.Service;
 
-/// <summary>§6.7 — installs the player's update (net.dratano.windows) off the release store, as
+/// <summary>Installs the player's update (net.dratano.windows) off the release store, as
 /// SelfUpdate does for the agent. The installer runs in the signed-in user's session.</summary>
 public static class PlayerUpdate
 {

@@ -5,7 +5,7 @@ using TormeZo.Core.Session;
 
 namespace TormeZo.Service;
 
-/// <summary>§3.9 — keeps the player up: a signage PC without it shows the desktop.</summary>
+/// <summary>Keeps the player up: a signage PC without it shows the desktop.</summary>
 public static class PlayerWatchdog
 {
     /// <summary>Starts the player as the signed-in user when it is installed, not running and not

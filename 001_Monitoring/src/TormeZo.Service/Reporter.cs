@@ -7,7 +7,7 @@ using TormeZo.Core.Sys;
 
 namespace TormeZo.Service;
 
-/// <summary>Writes what the dashboard shows about the device (§3.3, §7): the start record, the
+/// <summary>Writes what the dashboard shows about the device: the start record, the
 /// heartbeat, device_data and network/info. Values are plain (strings, numbers, bools, null):
 /// the RTDB gets flat snake_case keys, never tuples or NaN.</summary>
 public sealed class Reporter(IRtdb db, DeviceIdentity id, HttpClient http)
@@ -15,7 +15,7 @@ public sealed class Reporter(IRtdb db, DeviceIdentity id, HttpClient http)
     private string Dev => "mdm/devices/" + id.Mac;
     private static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-    /// <summary>§7.1 — the start record; true when it landed (the caller retries until then).</summary>
+    /// <summary>The start record; true when it landed (the caller retries until then).</summary>
     public Task<bool> PushStartRecordAsync(CancellationToken ct) =>
         db.PatchAsync(Dev, new Dictionary<string, object?>
         {
@@ -28,7 +28,7 @@ public sealed class Reporter(IRtdb db, DeviceIdentity id, HttpClient http)
 
     public Task<bool> HeartbeatAsync(CancellationToken ct) => db.PutAsync(Dev + "/heartbeat", Now, ct);
 
-    /// <summary>§3.3 — device_data and network/info. Each reading stands alone: one that fails
+    /// <summary>device_data and network/info. Each reading stands alone: one that fails
     /// leaves its keys out (or null) and the rest still goes.</summary>
     public async Task PushDeviceDataAsync(CancellationToken ct)
     {
