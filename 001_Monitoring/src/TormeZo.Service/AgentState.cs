@@ -1,10 +1,3 @@
-using System;
-using System.IO;
-using System.IO.Compression;
-using System.Net.Http.Json;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using TormeZo.Core;
 
 namespace TormeZo.Service;

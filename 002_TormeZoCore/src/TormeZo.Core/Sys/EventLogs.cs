@@ -1,5 +1,4 @@
 using System.Diagnostics.Eventing.Reader;
-using System.Management;
 using System.Text;
 
 namespace TormeZo.Core.Sys;

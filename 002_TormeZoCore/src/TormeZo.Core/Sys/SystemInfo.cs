@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Management;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using System.Text.Json;
 using Microsoft.Win32;
 
 
