@@ -141,7 +141,6 @@ public sealed class NetConfig
 
     private async Task<(bool ok, string message)> WifiOffAsync(CancellationToken ct)
     {
-        var wifiIp = WifiIp();
         var eth = NetInfo.ActiveInterface();
         // Only with a working wired LAN. If Wi-Fi carries the PC's own network, "turning it off"
         // would take the PC offline with nothing to fall back on — refused here so the dashboard can
